@@ -29,6 +29,7 @@ internal sealed class CacheProxy
     public readonly int Port;
 
     public string Origin { get { return "http://127.0.0.1:" + Port; } }
+    public string Dir { get { return _dir; } }
 
     public CacheProxy(string web)
     {
