@@ -12,7 +12,7 @@ using System.Security.Cryptography;
 /// </summary>
 internal static class Updater
 {
-    private static string SelfPath { get { return Process.GetCurrentProcess().MainModule.FileName; } }
+    private static string SelfPath { get { return typeof(Updater).Assembly.Location; } }
 
     /// <summary>Delete a stale file left over from a previous update.</summary>
     public static void Cleanup()
