@@ -131,6 +131,7 @@ internal sealed class CacheProxy
         }
 
         HttpWebResponse resp = null;
+        WebHeaderCollection upHeaders = null;
         int status;
         string ctype;
         byte[] data;
@@ -172,6 +173,7 @@ internal sealed class CacheProxy
 
             status = (int)resp.StatusCode;
             ctype = resp.ContentType;
+            upHeaders = resp.Headers;
             if (status == 304 && cachedDate != null)
             {
                 status = 200; ctype = cachedType;
@@ -193,8 +195,8 @@ internal sealed class CacheProxy
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(file));
                         File.WriteAllBytes(file + ".tmp", data);
-                        if (File.Exists(file)) File.Delete(file);
-                        File.Move(file + ".tmp", file);
+                        if (File.Exists(file)) File.Replace(file + ".tmp", file, null); // readers never find it missing
+                        else File.Move(file + ".tmp", file);
                         File.WriteAllLines(meta, new string[] { lastMod, ctype ?? "application/octet-stream" });
                     }
                     catch { }
@@ -213,20 +215,29 @@ internal sealed class CacheProxy
         catch
         {
             if (cachedDate != null) { status = 200; ctype = cachedType; data = File.ReadAllBytes(file); }
-            else { WriteResponse(s, 502, "text/plain", new byte[0]); return; }
+            else { WriteResponse(s, 502, "text/plain", new byte[0], null); return; }
         }
         finally { if (resp != null) resp.Close(); }
 
-        WriteResponse(s, status, ctype, data);
+        WriteResponse(s, status, ctype, data, upHeaders);
         try { Action<string> h = Served; if (h != null) h(key); } catch { }
     }
 
-    private static void WriteResponse(Stream s, int status, string ct, byte[] data)
+    private static void WriteResponse(Stream s, int status, string ct, byte[] data, WebHeaderCollection upHeaders)
     {
         string head = "HTTP/1.1 " + status + " " + (status == 200 ? "OK" : "X")
                       + "\r\nContent-Type: " + (string.IsNullOrEmpty(ct) ? "application/octet-stream" : ct)
-                      + "\r\nContent-Length: " + data.Length
-                      + "\r\nAccess-Control-Allow-Origin: *\r\nConnection: close\r\n\r\n";
+                      + "\r\nContent-Length: " + data.Length;
+        // the server's own headers (Location, Set-Cookie, ...) but those written here or for one hop
+        if (upHeaders != null)
+            for (int i = 0; i < upHeaders.Count; i++) // by index: each Set-Cookie stays whole
+            {
+                string name = upHeaders.GetKey(i), n = name.ToLowerInvariant();
+                if (n == "content-type" || n == "content-length" || n == "content-encoding" || n == "transfer-encoding"
+                    || n == "connection" || n == "keep-alive" || n == "access-control-allow-origin") continue;
+                foreach (string value in upHeaders.GetValues(i)) head += "\r\n" + name + ": " + value;
+            }
+        head += "\r\nAccess-Control-Allow-Origin: *\r\nConnection: close\r\n\r\n";
         byte[] h = Encoding.ASCII.GetBytes(head);
         s.Write(h, 0, h.Length);
         s.Write(data, 0, data.Length);

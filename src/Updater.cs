@@ -76,7 +76,8 @@ internal static class Updater
                 string old = self + ".old";
                 if (File.Exists(old)) File.Delete(old);
                 File.Move(self, old);               // frees the name while we're running
-                File.WriteAllBytes(self, data);
+                try { File.WriteAllBytes(self, data); }
+                catch { File.Delete(self); File.Move(old, self); throw; } // put the running exe back
                 selfUpdated = true;
             }
 

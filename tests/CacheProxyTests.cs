@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using Xunit;
 
@@ -36,7 +37,7 @@ public class CacheProxyTests
     }
 
     [Fact]
-    public void ForwardsPostWithBodyAndRefererAndPointsConfigAtProxy()
+    public void ForwardsPostRedirectAndCookieAndPointsConfigAtProxy()
     {
         using (Upstream web = new Upstream())
         {
@@ -49,6 +50,16 @@ public class CacheProxyTests
             Assert.Equal("POST", login.Method);
             Assert.Equal("user=a&pass=b", login.Body);
             Assert.Equal(web.Url + "/cdn/loading.swf", login.Headers["Referer"]);
+
+            web.Moved["/enter"] = "/lobby";
+            HttpWebRequest enter = (HttpWebRequest)WebRequest.Create(proxy.Origin + "/enter");
+            enter.AllowAutoRedirect = false;
+            using (HttpWebResponse moved = (HttpWebResponse)enter.GetResponse())
+            {
+                Assert.Equal(302, (int)moved.StatusCode);
+                Assert.Equal(web.Url + "/lobby", moved.Headers["Location"]);
+                Assert.Equal("session=1; Expires=Wed, 21 Oct 2027 07:28:00 GMT", moved.Headers["Set-Cookie"]);
+            }
 
             Assert.Equal("200 <TEMPLATE_PATH value=\"" + proxy.Origin + "/t/\" /><ResourcePath value=\"" + proxy.Origin + "/cdn/\" />",
                          Launch.Fetch(proxy.Origin + "/config.xml"));

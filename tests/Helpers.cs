@@ -13,7 +13,7 @@ using Xunit;
 // The windows and processes share one display, one data folder and the output's web.txt.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// <summary>The game's web server as a test serves it on 127.0.0.1: Files with Last-Modified, 304 to If-Modified-Since.</summary>
+/// <summary>The game's web server as a test serves it on 127.0.0.1: Files with Last-Modified, 304 to If-Modified-Since, Moved as a redirect that sets a cookie.</summary>
 internal sealed class Upstream : IDisposable
 {
     internal sealed class Seen { public string Method, Path, Body; public System.Collections.Specialized.NameValueCollection Headers; }
@@ -21,6 +21,7 @@ internal sealed class Upstream : IDisposable
     private readonly HttpListener _listener = new HttpListener();
     private readonly List<Seen> _seen = new List<Seen>();
     public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+    public readonly Dictionary<string, string> Moved = new Dictionary<string, string>();
     public readonly string Url;
 
     public Upstream()
@@ -43,7 +44,9 @@ internal sealed class Upstream : IDisposable
             Seen seen = new Seen { Method = c.Request.HttpMethod, Path = c.Request.Url.AbsolutePath, Headers = c.Request.Headers, Body = new StreamReader(c.Request.InputStream).ReadToEnd() };
             lock (_seen) _seen.Add(seen);
             byte[] data;
-            if (!Files.TryGetValue(seen.Path, out data)) c.Response.StatusCode = 404;
+            string moved;
+            if (Moved.TryGetValue(seen.Path, out moved)) { c.Response.AppendHeader("Set-Cookie", "session=1; Expires=Wed, 21 Oct 2027 07:28:00 GMT"); c.Response.Redirect(Url + moved); }
+            else if (!Files.TryGetValue(seen.Path, out data)) c.Response.StatusCode = 404;
             else if (seen.Headers["If-Modified-Since"] != null) c.Response.StatusCode = 304;
             else
             {
