@@ -126,8 +126,8 @@ internal sealed class CacheProxy
         string cachedDate = null, cachedType = null;
         if (cacheable && File.Exists(file) && File.Exists(meta))
         {
-            string[] mm = File.ReadAllLines(meta);
-            if (mm.Length >= 2) { cachedDate = mm[0]; cachedType = mm[1]; }
+            string[] metaLines = File.ReadAllLines(meta);
+            if (metaLines.Length >= 2) { cachedDate = metaLines[0]; cachedType = metaLines[1]; }
         }
 
         HttpWebResponse resp = null;
