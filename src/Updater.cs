@@ -66,9 +66,8 @@ internal static class Updater
 
                 bool isSelf = name.Equals("SharkOnline.exe", StringComparison.OrdinalIgnoreCase);
                 if (!isSelf) continue;
-                string target = self;
 
-                if (File.Exists(target) && Sha256(File.ReadAllBytes(target)) == hash) continue;
+                if (File.Exists(self) && Sha256(File.ReadAllBytes(self)) == hash) continue;
 
                 byte[] data = Get(baseUrl + Uri.EscapeDataString(name) + "?t=" + DateTime.UtcNow.Ticks, 120000);
                 if (Sha256(data) != hash) continue; // corrupt download — keep old file
